@@ -496,7 +496,7 @@ namespace CalvaBex.Viewer
         /// </summary>
         private void LoadRegistrationData() {
             CalvaBex.Common.RegistrationData registrationData = new CalvaBex.Common.RegistrationData();
-            CalvaBex.Common.StorageFactory.DefaultStorage.GetRegistrationDataHost(ref registrationData);
+            CalvaBex.Common.StorageFactory.DefaultStorage.GetRegistrationDataHost(out registrationData);
             this.EmailAddress = registrationData.EmailAddress;
             this.BrokerServer = registrationData.BrokerServer;
             this.UserName = registrationData.UserName;
@@ -751,7 +751,7 @@ namespace CalvaBex.Viewer
         /// </summary>
         private void LoadRegistrationData() {
             CalvaBex.Common.RegistrationData registrationData = new CalvaBex.Common.RegistrationData();
-            CalvaBex.Common.StorageFactory.DefaultStorage.GetRegistrationDataHost(ref registrationData);
+            CalvaBex.Common.StorageFactory.DefaultStorage.GetRegistrationDataHost(out registrationData);
             this.BrokerServer = registrationData.BrokerServer;
             this.UserName = registrationData.UserName;
             this.Token = registrationData.Token;

@@ -190,6 +190,8 @@ namespace CalvaBex.Viewer
             if (IsRegistrationValid)
             {
                 QuitConnection();
+                // QuitConnection cancelled the service's token, which a new connect would use.
+                viewerService.RestartService();
                 ClearHostList();
                 // QuitConnection has just set this flag to true. It is reset afterwards so the new
                 // reconnect loop does not exit at once.
