@@ -47,17 +47,6 @@ namespace CalvaBex.Tests
             return new ViewerService { ConnectionData = registerData };
         }
 
-        static T Next<T>(BlockingCollection<T> received, Func<T, bool> wanted)
-        {
-            DateTime deadline = DateTime.Now.AddSeconds(10);
-            while (received.TryTake(out T item, TimeSpan.FromMilliseconds(Math.Max(0, (deadline - DateTime.Now).TotalMilliseconds))))
-            {
-                if (wanted(item))
-                    return item;
-            }
-            throw new TimeoutException("nothing wanted received");
-        }
-
         [Fact]
         public async Task Login_ConnectOnlyWithStoredRegistration_WrongTokenRefusedBy406()
         {
@@ -85,12 +74,12 @@ namespace CalvaBex.Tests
             using (StubProcess hostB = StartHost("HOSTB"))
             using (StubProcess hostA = StartHost("HOSTA"))
             {
-                HostMachineModel both = Next(lists, l => l.host_details.Count(h => h.host_status == "1") == 2);
+                HostMachineModel both = TestSetup.Next(lists, l => l.host_details.Count(h => h.host_status == "1") == 2, "two hosts online");
                 both.host_details.Sort();
                 Assert.Equal(new[] { "PH_HOSTA", "PH_HOSTB" }, both.host_details.Select(h => h.machine_id));
                 Assert.All(both.host_details, h => Assert.Equal("1", h.host_os));
             }
-            Next(lists, l => l.host_details.Count(h => h.host_status == "0") == 2);
+            TestSetup.Next(lists, l => l.host_details.Count(h => h.host_status == "0") == 2, "two hosts gone");
             await viewer.Close();
         }
 
@@ -109,10 +98,10 @@ namespace CalvaBex.Tests
 
             using StubProcess ready = StartHost("HOST1", "--server-url", "wss://session.local:9443/s", "--features", "enableFT,enableChat");
             using StubProcess busy = StartHost("HOST2", "--not-ready");
-            Next(lists, l => l.host_details.Count(h => h.host_status == "1") == 2);
+            TestSetup.Next(lists, l => l.host_details.Count(h => h.host_status == "1") == 2, "two hosts online");
 
             await viewer.Launch("PH_HOST1", true, 5, false);
-            ReceiveMessageModel reply = Next(started, m => true);
+            ReceiveMessageModel reply = TestSetup.Next(started, m => true, "startViewer");
             Assert.Equal("PH_HOST1", reply.from_machine_id);
             var fields = reply.getParams();
             Assert.Equal("wss://session.local:9443/s", ReceiveMessageModel.GetStringParam(fields, "serverUrl"));
@@ -125,7 +114,7 @@ namespace CalvaBex.Tests
             ready.WaitFor("\"machineId\":\"PH_HOST1_PV_VIEWERMAC\"");
 
             await viewer.Launch("PH_HOST2", false, 3, false);
-            Assert.Equal("PH_HOST2", Next(notReady, id => true));
+            Assert.Equal("PH_HOST2", TestSetup.Next(notReady, id => true, "hostNotReady"));
             await viewer.Close();
         }
 
@@ -139,7 +128,7 @@ namespace CalvaBex.Tests
             _ = Task.Run(viewer.Listen);
 
             broker.Dispose();
-            Next(closed, c => c);
+            TestSetup.Next(closed, c => c, "OnWebSocketClosed");
             Assert.False(viewer.Connected);
 
             // MainWindow.OnWebSocketClosed: the quit cancels the service's token, the restart

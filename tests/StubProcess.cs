@@ -42,13 +42,7 @@ namespace CalvaBex.Tests
 
         public string WaitFor(string text)
         {
-            DateTime deadline = DateTime.Now.AddSeconds(10);
-            while (lines.TryTake(out string line, TimeSpan.FromMilliseconds(Math.Max(0, (deadline - DateTime.Now).TotalMilliseconds))))
-            {
-                if (line.Contains(text))
-                    return line;
-            }
-            throw new TimeoutException("no output line with: " + text);
+            return TestSetup.Next(lines, line => line.Contains(text), "an output line with " + text);
         }
 
         public void Dispose()

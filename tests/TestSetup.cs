@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.IO;
 using System.Runtime.CompilerServices;
 using CalvaBex.Common;
@@ -25,6 +26,20 @@ namespace CalvaBex.Tests
         {
             Directory.CreateDirectory(StorageFactory.DataFolder);
             File.Delete(StorageFactory.DefaultStorage.FilePath);
+        }
+
+        /// <summary>
+        /// The first item received within 10 seconds that is wanted; the others are dropped.
+        /// </summary>
+        public static T Next<T>(BlockingCollection<T> received, Func<T, bool> wanted, string what)
+        {
+            DateTime deadline = DateTime.Now.AddSeconds(10);
+            while (received.TryTake(out T item, TimeSpan.FromMilliseconds(Math.Max(0, (deadline - DateTime.Now).TotalMilliseconds))))
+            {
+                if (wanted(item))
+                    return item;
+            }
+            throw new TimeoutException("not received: " + what);
         }
     }
 }
