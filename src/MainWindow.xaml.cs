@@ -40,6 +40,7 @@ namespace CalvaBex.Viewer
         /// </summary>
         private bool bQuitConnection = true;
         private bool bQuitReConnection = false;
+        private Thread connectionLoop;
 
         private DispatcherTimer connectionTimer;
 
@@ -143,8 +144,9 @@ namespace CalvaBex.Viewer
             {
                 ConnectionItemModel hostList = this.connections.Find(x => x.HostDetail.machine_id == hostMachineId);
                 // Only a row still in Connecting is reset. A row that the timer has already
-                // cleared is left alone and no message box is shown.
-                if (hostList.ConnectionStatus == ViewerConnectionStatus.Connecting)
+                // cleared, or that is no longer in the list, is left alone and no message box is
+                // shown.
+                if (hostList != null && hostList.ConnectionStatus == ViewerConnectionStatus.Connecting)
                 {
                     hostList.ConnectionStatus = ViewerConnectionStatus.NotConnected;
                     hostList.IsResponseAwaiting = false;
@@ -476,7 +478,7 @@ namespace CalvaBex.Viewer
                 else if (hs.host_status == "0")
                     icon += "windows_offline.png";
             }
-            return icon;
+            return icon.EndsWith(".png") ? icon : String.Empty;
         }
 
         private void ShowRegistration()
@@ -668,6 +670,7 @@ namespace CalvaBex.Viewer
 
         void ConnectToProxyServerThread()
         {
+            connectionLoop = Thread.CurrentThread;
             while (!bQuitConnection)
             {
                 try
@@ -709,6 +712,9 @@ namespace CalvaBex.Viewer
 
         void ReConnectToProxyServerThread()
         {
+            // The loop whose socket closed is let finish first: its closing Close() would
+            // otherwise drop the new connection, or it would run on beside the new loop.
+            connectionLoop?.Join();
             while (!bQuitReConnection)
             {
                 // Once connected, the reconnect loop stops retrying and hands over to the regular

@@ -16,7 +16,8 @@ namespace CalvaBex.Viewer
     {
         /// <summary>
         /// Placeholders in order: broker, user, machine id, token, product version, OS version.
-        /// Only the OS version is URL-encoded; the other values go into the query as they are.
+        /// The user name, token and OS version are URL-encoded; the other values go into the query
+        /// as they are.
         /// </summary>
         static string connectUrl = "{0}/proxy/remotehosts?username={1}&action=connect&conn_type=PV&machine_id={2}&token={3}&p_version={4}&p_os_version={5}";
         public RegistrationData ConnectionData { get; set; }
@@ -67,9 +68,9 @@ namespace CalvaBex.Viewer
                 var connectUrlFormatted = String.Format(
                         connectUrl,
                         ConnectionData.BrokerServer,
-                        ConnectionData.UserName,
+                        HttpUtility.UrlEncode(ConnectionData.UserName),
                         GetMachineId(),
-                        ConnectionData.Token,
+                        HttpUtility.UrlEncode(ConnectionData.Token),
                         ApplicationUtils.GetProductVersion(),
                         HttpUtility.UrlEncode(SystemUtils.GetOSVersion())
                     );
@@ -91,9 +92,9 @@ namespace CalvaBex.Viewer
             var connectUrlFormatted = String.Format(
                     connectUrl,
                     ConnectionData.BrokerServer,
-                    ConnectionData.UserName,
+                    HttpUtility.UrlEncode(ConnectionData.UserName),
                     GetMachineId(),
-                    ConnectionData.Token,
+                    HttpUtility.UrlEncode(ConnectionData.Token),
                     ApplicationUtils.GetProductVersion(),
                     HttpUtility.UrlEncode(SystemUtils.GetOSVersion())
                 );
@@ -222,12 +223,11 @@ namespace CalvaBex.Viewer
         }
 
         /// <summary>
-        /// Each message costs one recursive await. Listening ends on a false result or once
-        /// isConnected is cleared.
+        /// Listening ends on a false result or once isConnected is cleared.
         /// </summary>
         public async Task Listen()
         {
-            if (isConnected)
+            while (isConnected)
             {
                 LogWriter.Debug("Websocket listening from viewer....");
                 var status = await ReceiveOnce();
@@ -235,7 +235,6 @@ namespace CalvaBex.Viewer
                 {
                     return;
                 }
-                await Listen();
             }
         }
 
