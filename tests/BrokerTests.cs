@@ -14,6 +14,8 @@ namespace CalvaBex.Tests
     /// </summary>
     public class BrokerTests : IDisposable
     {
+        // The login that the viewer, the broker and the hosts share holds reserved URL characters.
+        const string UserName = "user 1&2", Token = "se+cret&=";
         readonly int port = StubProcess.FreePort();
         StubProcess broker;
 
@@ -21,7 +23,7 @@ namespace CalvaBex.Tests
         {
             TestSetup.ClearStorage();
             broker = StartBroker();
-            StorageFactory.DefaultStorage.RegisterHost(new RegistrationData { EmailAddress = "user@calvabex.example", UserName = "user 1&2", BrokerServer = "ws://127.0.0.1:" + port, Token = "se+cret&=", MachineID = "VIEWERMAC" });
+            StorageFactory.DefaultStorage.RegisterHost(new RegistrationData { EmailAddress = "user@calvabex.example", UserName = UserName, BrokerServer = "ws://127.0.0.1:" + port, Token = Token, MachineID = "VIEWERMAC" });
         }
 
         public void Dispose()
@@ -31,14 +33,14 @@ namespace CalvaBex.Tests
 
         StubProcess StartBroker()
         {
-            StubProcess started = new StubProcess("Broker", port.ToString(), "se+cret&=");
+            StubProcess started = new StubProcess("Broker", port.ToString(), Token);
             started.WaitFor("listening");
             return started;
         }
 
         StubProcess StartHost(string name, params string[] more)
         {
-            return new StubProcess("Host", new[] { "--broker", "ws://127.0.0.1:" + port, "--user", "user 1&2", "--token", "se+cret&=", "--name", name, "--notify-port", "0" }.Concat(more).ToArray());
+            return new StubProcess("Host", new[] { "--broker", "ws://127.0.0.1:" + port, "--user", UserName, "--token", Token, "--name", name, "--notify-port", "0" }.Concat(more).ToArray());
         }
 
         static ViewerService ServiceFromStorage()
@@ -55,8 +57,8 @@ namespace CalvaBex.Tests
             Assert.True(viewer.Connected);
             await viewer.Close();
             Assert.False(viewer.Connected);
-            // The user name and token hold reserved URL characters; Connect reads the broker's
-            // first reply, which is the 406 error if the token arrived changed.
+            // Connect reads the broker's first reply, which is the 406 error if the token arrived
+            // changed.
             Assert.True(await viewer.Connect());
             await viewer.Close();
 
