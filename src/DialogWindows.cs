@@ -495,7 +495,7 @@ namespace CalvaBex.Viewer
         /// Load registration data
         /// </summary>
         private void LoadRegistrationData() {
-            CalvaBex.Common.RegistrationData registrationData = new CalvaBex.Common.RegistrationData();
+            CalvaBex.Common.RegistrationData registrationData;
             CalvaBex.Common.StorageFactory.DefaultStorage.GetRegistrationDataHost(out registrationData);
             this.EmailAddress = registrationData.EmailAddress;
             this.BrokerServer = registrationData.BrokerServer;
@@ -750,7 +750,7 @@ namespace CalvaBex.Viewer
         /// Load registration data
         /// </summary>
         private void LoadRegistrationData() {
-            CalvaBex.Common.RegistrationData registrationData = new CalvaBex.Common.RegistrationData();
+            CalvaBex.Common.RegistrationData registrationData;
             CalvaBex.Common.StorageFactory.DefaultStorage.GetRegistrationDataHost(out registrationData);
             this.BrokerServer = registrationData.BrokerServer;
             this.UserName = registrationData.UserName;

@@ -221,7 +221,7 @@ namespace CalvaBex.Viewer
             bQuitConnection = false;
             ClearHostList();
             
-            RegistrationData registerData = new RegistrationData();
+            RegistrationData registerData;
             StorageFactory.DefaultStorage.GetRegistrationDataHost(out registerData);
             EmailAddress = registerData.EmailAddress;
 
@@ -240,12 +240,12 @@ namespace CalvaBex.Viewer
 
         private async Task ConnectToProxyAsync()
         {
-            RegistrationData registerData = new RegistrationData();
+            RegistrationData registerData;
             StorageFactory.DefaultStorage.GetRegistrationDataHost(out registerData);
             EmailAddress = registerData.EmailAddress;
 
             viewerService.ConnectionData = registerData;
-            var connected = await viewerService.ConnectOnly();
+            await viewerService.ConnectOnly();
             // Success is judged by the Connected property, not by the value ConnectOnly returned.
             if (viewerService.Connected)
             {
@@ -428,8 +428,6 @@ namespace CalvaBex.Viewer
                     appFeatures.EnableUDP = ReceiveMessageModel.GetBoolParam(fields, "enableUDP", false);
                     int iUDPSwitchingDelay = ReceiveMessageModel.GetIntParam(fields, "udpSwitchingDelay", 3);
 
-                    appFeatures.EnableUDP = ReceiveMessageModel.GetBoolParam(fields, "enableUDP", false);
-                   
                     appFeatures.EnableFileTransfer = ReceiveMessageModel.GetBoolParam(fields, "enableFT", false);
                     appFeatures.EnableBHS = ReceiveMessageModel.GetBoolParam(fields, "enableBHS", false);
                     appFeatures.EnableChat = ReceiveMessageModel.GetBoolParam(fields, "enableChat", false);
@@ -736,7 +734,7 @@ namespace CalvaBex.Viewer
             if (viewerService.Connected)
             {
                 bQuitConnection = false;
-                RegistrationData registerData = new RegistrationData();
+                RegistrationData registerData;
                 StorageFactory.DefaultStorage.GetRegistrationDataHost(out registerData);
                 EmailAddress = registerData.EmailAddress;
 

@@ -75,8 +75,7 @@ namespace CalvaBex.Viewer
                         HttpUtility.UrlEncode(SystemUtils.GetOSVersion())
                     );
                 // Unlike Connect, any exception here is swallowed and reported as false.
-                Boolean connected = await commManager.ConnectAsync(connectUrlFormatted);
-                isConnected = connected;
+                isConnected = await commManager.ConnectAsync(connectUrlFormatted);
             }
             catch
             {
@@ -98,8 +97,7 @@ namespace CalvaBex.Viewer
                     ApplicationUtils.GetProductVersion(),
                     HttpUtility.UrlEncode(SystemUtils.GetOSVersion())
                 );
-            Boolean connected = await commManager.ConnectAsync(connectUrlFormatted);
-            isConnected = connected;
+            isConnected = await commManager.ConnectAsync(connectUrlFormatted);
             if (isConnected)
             {
                 // Reads exactly one reply after connecting; a 406 error reply turns the result
@@ -176,7 +174,7 @@ namespace CalvaBex.Viewer
                 return true;
             }
 
-            ReceiveMessageModel msg = (ReceiveMessageModel)JsonConvert.DeserializeObject(response, typeof(ReceiveMessageModel));
+            ReceiveMessageModel msg = JsonConvert.DeserializeObject<ReceiveMessageModel>(response);
             if (msg != null && msg.isValid())
             {
                 var cmdName = msg.getCommand();

@@ -16,11 +16,11 @@ namespace CalvaBex.Viewer.ViewModels
         public bool IsResponseAwaiting { get; set; }
 
         /// <summary>
-        /// Enabled only while ConnectionStatus is 0, its default, so a new item starts enabled.
+        /// Enabled only while ConnectionStatus is NotConnected (0, its default), so a new item starts enabled.
         /// </summary>
         public bool ConnectButtonEnabledStatus
         {
-            get { return ConnectionStatus == 0; }
+            get { return ConnectionStatus == ViewerConnectionStatus.NotConnected; }
         }
       
         public Visibility ConnectionButtonVisibility { get; set; }
