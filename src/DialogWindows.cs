@@ -221,7 +221,7 @@ namespace CalvaBex.Viewer
         
         public string PersonalKey { get; set; }
         
-        public string PersonalKey2 { get; set; }
+        public string ConfirmPersonalKey { get; set; }
         
         public string ErrorMsg {
             get {
@@ -250,18 +250,18 @@ namespace CalvaBex.Viewer
         private bool Validate() {
             this.ErrorMsg = string.Empty;
             this.PersonalKey = this.PersonalKeyTextBox.Password;
-            this.PersonalKey2 = this.ConfirmPersonalKeyTextBox.Password;
+            this.ConfirmPersonalKey = this.ConfirmPersonalKeyTextBox.Password;
             if ((string.IsNullOrEmpty(this.PersonalKey) || string.IsNullOrWhiteSpace(this.PersonalKey))) {
                 this.ErrorMsg = "Enter valid key";
                 this.PersonalKeyTextBox.Focus();
                 return false;
             }
-            if ((string.IsNullOrEmpty(this.PersonalKey2) || string.IsNullOrWhiteSpace(this.PersonalKey2))) {
+            if ((string.IsNullOrEmpty(this.ConfirmPersonalKey) || string.IsNullOrWhiteSpace(this.ConfirmPersonalKey))) {
                 this.ErrorMsg = "Enter valid key for confirmation";
                 this.ConfirmPersonalKeyTextBox.Focus();
                 return false;
             }
-            if ((string.Equals(this.PersonalKey, this.PersonalKey2) == false)) {
+            if ((string.Equals(this.PersonalKey, this.ConfirmPersonalKey) == false)) {
                 this.ErrorMsg = "Confirm key is not matching";
                 this.ConfirmPersonalKeyTextBox.Focus();
                 return false;
@@ -579,14 +579,14 @@ namespace CalvaBex.Viewer
                         MessageBox.Show(this, "Email is not registered.", "CalvaBex Performance", MessageBoxButton.OK, MessageBoxImage.Error);
                         return null;
                     }
-                    Newtonsoft.Json.Linq.JObject job = Newtonsoft.Json.Linq.JObject.Parse(result);
-                    if (job != null) {
-                        if (job["error"] != null  && job["message"] != null) {
-                            MessageBox.Show(this, job["message"].ToString(), "CalvaBex Performance", MessageBoxButton.OK, MessageBoxImage.Error);
+                    Newtonsoft.Json.Linq.JObject json = Newtonsoft.Json.Linq.JObject.Parse(result);
+                    if (json != null) {
+                        if (json["error"] != null  && json["message"] != null) {
+                            MessageBox.Show(this, json["message"].ToString(), "CalvaBex Performance", MessageBoxButton.OK, MessageBoxImage.Error);
                             return null;
                         }
-                        if ((job["proxy_topic"] != null) && (job["broker_server"] != null) && (job["access_token"] != null)) {
-                            return new CalvaBex.Common.RegistrationData { EmailAddress = this.EmailAddress, UserName = job["proxy_topic"].ToString(), BrokerServer = "wss://" + job["broker_server"].ToString(), Token = job["access_token"].ToString(), MachineID = CalvaBex.Common.SystemUtils.GetMacAddress() };
+                        if ((json["proxy_topic"] != null) && (json["broker_server"] != null) && (json["access_token"] != null)) {
+                            return new CalvaBex.Common.RegistrationData { EmailAddress = this.EmailAddress, UserName = json["proxy_topic"].ToString(), BrokerServer = "wss://" + json["broker_server"].ToString(), Token = json["access_token"].ToString(), MachineID = CalvaBex.Common.SystemUtils.GetMacAddress() };
                         }
                     }
                 }

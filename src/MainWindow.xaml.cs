@@ -142,14 +142,14 @@ namespace CalvaBex.Viewer
         {
             this.Dispatcher.Invoke(() =>
             {
-                ConnectionItemModel hostList = this.connections.Find(x => x.HostDetail.machine_id == hostMachineId);
+                ConnectionItemModel item = this.connections.Find(x => x.HostDetail.machine_id == hostMachineId);
                 // Only a row still in Connecting is reset. A row that the timer has already
                 // cleared, or that is no longer in the list, is left alone and no message box is
                 // shown.
-                if (hostList != null && hostList.ConnectionStatus == ViewerConnectionStatus.Connecting)
+                if (item != null && item.ConnectionStatus == ViewerConnectionStatus.Connecting)
                 {
-                    hostList.ConnectionStatus = ViewerConnectionStatus.NotConnected;
-                    hostList.IsResponseAwaiting = false;
+                    item.ConnectionStatus = ViewerConnectionStatus.NotConnected;
+                    item.IsResponseAwaiting = false;
                     lvComputers.ItemsSource = null;
                     lvComputers.ItemsSource = this.connections;
                     MessageBox.Show("Remote machine is not yet ready. Please try later!", "CalvaBex Performance", MessageBoxButton.OK, MessageBoxImage.Information);
@@ -295,7 +295,7 @@ namespace CalvaBex.Viewer
                 if (hostItem.machine_id.Replace("H_", "V_") == viewerService.GetMachineId())   // Hide the current PC 
                     continue;
 
-                int iPlan = Convert.ToInt32(hostItem.host_os);
+                int iOsType = Convert.ToInt32(hostItem.host_os);
                 int iStatus = Convert.ToInt32(hostItem.host_status); // 0 - offline, 1 - online, 2 - deleted
 
                 ConnectionItemModel connectionInfo = new ConnectionItemModel();
